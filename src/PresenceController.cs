@@ -94,7 +94,7 @@ namespace PresenceService
             {
                 // Blocks until the query completes. A null notification still yields an "Unknown"
                 // entry.
-                firstNotify = GetPresencesFromLync(sips).Result.FirstOrDefault();
+                firstNotify = GetPresencesFromLync(sips).GetAwaiter().GetResult().FirstOrDefault();
             }
             catch (ArgumentException e)
             {
@@ -154,7 +154,7 @@ namespace PresenceService
 
                 try
                 {
-                    ieNotify = GetPresencesFromLync(sips).Result;
+                    ieNotify = GetPresencesFromLync(sips).GetAwaiter().GetResult();
                 }
                 catch (ArgumentException e)
                 {
