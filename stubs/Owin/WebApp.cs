@@ -77,7 +77,7 @@ namespace Microsoft.Owin.Hosting
                 {
                     return;
                 }
-                var serving = Serve(context, virtualPathRoot);
+                _ = Serve(context, virtualPathRoot);
             }
         }
 
