@@ -52,6 +52,8 @@ namespace PresenceService
                 if (UserEndpoints.TryGetValue(sipUri, out endpoint))
                     return endpoint;
 
+                // Starts the platform again when it has been shut down; a no-op while it runs.
+                await StartPlatform();
                 var settings = CreateUserSettings(sipUri, serverFQDN, username, password, domain);
                 endpoint = CreateUserEndpoint(settings);
                 if (endpoint == null)
@@ -64,7 +66,8 @@ namespace PresenceService
                 }
                 // Another caller added an endpoint for the same address while this one was being
                 // established, so the cached one is returned and this newly established endpoint
-                // is not stored.
+                // is terminated, not stored.
+                await endpoint.TerminateAsync();
                 UserEndpoints.TryGetValue(sipUri, out endpoint);
             }
             catch (ThreadAbortException)
@@ -300,8 +303,9 @@ namespace PresenceService
             {
                 await CollabPlatform.ShutdownAsync();
                 // Cleared only after a successful shutdown; on failure the old platform reference
-                // is kept.
+                // is kept. The flag is cleared with it, so the platform can start again.
                 CollabPlatform = null;
+                _isPlatformStarted = false;
                 Log.Info("The platform is now shut down.");
             }
             catch (Exception e)

@@ -22,6 +22,7 @@ namespace PresenceService
         private IDisposable _webhost;
 
         private static readonly SemaphoreSlim RestartLock = new SemaphoreSlim(1, 1);
+        private static readonly TimeSpan ReconnectDelay = TimeSpan.FromSeconds(5);
         /// <summary>
         /// This is null before the first sign-in and after shutdown.
         /// </summary>
@@ -96,13 +97,18 @@ namespace PresenceService
                     return;
 
                 ConnectingEndpoint = true;
-                UserEndpointSettings settings = LyncConnection.CreateUserSettings(
-                    XmlConfigurationManager.AppSettings["presenceUserSip"],
-                    XmlConfigurationManager.AppSettings["LyncServerUrl"],
-                    XmlConfigurationManager.AppSettings["presenceUserName"],
-                    new SimplerAES().TryDecrypt(XmlConfigurationManager.AppSettings["presenceUserPW"]),
-                    XmlConfigurationManager.AppSettings["presenceUserDomain"]
-                    );
+                UserEndpointSettings settings;
+                // The settings are read under their lock, so a reload cannot empty them midway.
+                lock (XmlConfigurationManager.AppSettings)
+                {
+                    settings = LyncConnection.CreateUserSettings(
+                        XmlConfigurationManager.AppSettings["presenceUserSip"],
+                        XmlConfigurationManager.AppSettings["LyncServerUrl"],
+                        XmlConfigurationManager.AppSettings["presenceUserName"],
+                        new SimplerAES().TryDecrypt(XmlConfigurationManager.AppSettings["presenceUserPW"]),
+                        XmlConfigurationManager.AppSettings["presenceUserDomain"]
+                        );
+                }
 
                 LyncEndpoint = LyncConnection.CreateUserEndpoint(settings);
                 await LyncConnection.EstablishUserEndpoint(LyncEndpoint ?? throw new InvalidOperationException());
@@ -142,9 +148,21 @@ namespace PresenceService
             if (args.State == LocalEndpointState.Terminated)
             {
                 // When End terminates the endpoint, the Terminated event must not sign in again.
-                // ShuttingDown suppresses that.
-                if (!ShuttingDown)
-                    StandupLyncEndpoint().Wait();
+                // ShuttingDown suppresses that. A failed sign-in is logged here, not thrown from
+                // the event, and tried again after a pause until one succeeds.
+                while (!ShuttingDown)
+                {
+                    try
+                    {
+                        StandupLyncEndpoint().Wait();
+                        return;
+                    }
+                    catch (AggregateException ex)
+                    {
+                        Log.Error($"Exception in {ex.TargetSite.Name}", ex);
+                        Thread.Sleep(ReconnectDelay);
+                    }
+                }
             }
         }
 

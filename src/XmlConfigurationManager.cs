@@ -86,15 +86,19 @@ namespace PresenceService
                     new XDeclaration("1.0", "utf-8", "yes")
                 );
                 var appSettings = new XElement("appSettings");
-                var keys = AppSettings.Keys.Cast<string>().OrderBy(k => k);
-                foreach (var key in keys)
+                lock (AppSettings)
                 {
-                    var value = AppSettings[key];
-                    appSettings.Add(new XElement(
-                        "add",
-                        new XAttribute("key", key),
-                        new XAttribute("value", value))
-                    );
+                    var keys = AppSettings.Keys.Cast<string>().OrderBy(k => k);
+                    foreach (var key in keys)
+                    {
+                        // An entry loaded without a value attribute is written back without one.
+                        var value = AppSettings[key];
+                        appSettings.Add(new XElement(
+                            "add",
+                            new XAttribute("key", key),
+                            value == null ? null : new XAttribute("value", value))
+                        );
+                    }
                 }
                 doc.Add(appSettings);
                 doc.Save(filename);
@@ -119,17 +123,20 @@ namespace PresenceService
                     var doc = XDocument.Load(ConfigFile);
 
                     // Cleared only after the file has loaded, so a failed load keeps the previous
-                    // values.
-                    AppSettings.Clear();
-
-                    var appSettings = doc.Descendants("appSettings").FirstOrDefault();
-                    var sb = new StringBuilder($"\nLoading from: {ConfigFile}\nApplication settings:\n");
-                    if (appSettings != null)
+                    // values. The lock keeps other reloads and readers from seeing it half filled.
+                    lock (AppSettings)
                     {
-                        ParseSettings(appSettings, sb);
-                    }
+                        AppSettings.Clear();
 
-                    Log.Debug(sb.ToString());
+                        var appSettings = doc.Descendants("appSettings").FirstOrDefault();
+                        var sb = new StringBuilder($"\nLoading from: {ConfigFile}\nApplication settings:\n");
+                        if (appSettings != null)
+                        {
+                            ParseSettings(appSettings, sb);
+                        }
+
+                        Log.Debug(sb.ToString());
+                    }
 
                 }
                 catch (Exception e)
@@ -175,8 +182,9 @@ namespace PresenceService
 
         /// <summary>
         /// Masks values for logging. Any key containing "pw", "password" or "secret", ignoring
-        /// case, is fully starred. For a key "connectionstring", everything after "Password=" is
-        /// replaced, so "Server=x;Password=abc;Timeout=5" becomes "Server=x;Password=*****".
+        /// case, is fully starred. For a key "connectionstring", everything after "Password=",
+        /// in any case and wherever it stands, is replaced, so "Server=x;Password=abc;Timeout=5"
+        /// becomes "Server=x;Password=*****".
         /// </summary>
         internal static string ReplaceSensitiveSettingsWithStars(string key, string value)
         {
@@ -186,7 +194,7 @@ namespace PresenceService
             {
                 return "*****";
             }
-            else if (string.Equals(key, "connectionstring", StringComparison.InvariantCultureIgnoreCase) && value.Contains(";Password=", CultureInfo.InvariantCulture))
+            else if (string.Equals(key, "connectionstring", StringComparison.InvariantCultureIgnoreCase) && value != null && value.Contains("Password=", CultureInfo.InvariantCulture))
             {
                 return Regex.Replace(value, "Password=(.+)", "Password=*****", RegexOptions.IgnoreCase);
             }
@@ -219,9 +227,12 @@ namespace PresenceService
         {
             var sb = new StringBuilder("Chime Settings:\n");
 
-            foreach (var key in AppSettings.Keys)
+            lock (AppSettings)
             {
-                sb.AppendFormat("\t{0} : {1}\n", key, ReplaceSensitiveSettingsWithStars((string) key, AppSettings[(string) key]));
+                foreach (var key in AppSettings.Keys)
+                {
+                    sb.AppendFormat("\t{0} : {1}\n", key, ReplaceSensitiveSettingsWithStars((string) key, AppSettings[(string) key]));
+                }
             }
 
             return sb.ToString();

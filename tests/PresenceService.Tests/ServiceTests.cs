@@ -138,6 +138,23 @@ namespace PresenceService.Tests
             }
             Assert.NotSame(old, PresenceService.LyncEndpoint);
             Assert.Equal(LocalEndpointState.Established, PresenceService.LyncEndpoint.State);
+
+            // While the server cannot be reached the sign-in fails, and it is tried again.
+            old = PresenceService.LyncEndpoint;
+            XmlConfigurationManager.AppSettings["LyncServerUrl"] = "lync.example.net";
+            LyncConnection.ShutdownEndpoint(old).Wait();
+            deadline = DateTime.UtcNow.AddSeconds(10);
+            while ((PresenceService.LyncEndpoint == old || PresenceService.LyncEndpoint?.State != LocalEndpointState.Terminated) && DateTime.UtcNow < deadline)
+            {
+                Thread.Sleep(20);
+            }
+            XmlConfigurationManager.AppSettings["LyncServerUrl"] = "localhost";
+            deadline = DateTime.UtcNow.AddSeconds(20);
+            while (PresenceService.LyncEndpoint?.State != LocalEndpointState.Established && DateTime.UtcNow < deadline)
+            {
+                Thread.Sleep(20);
+            }
+            Assert.Equal(LocalEndpointState.Established, PresenceService.LyncEndpoint.State);
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using Xunit;
@@ -33,6 +34,7 @@ namespace PresenceService.Tests
   <add key=""presenceUserName"" value=""{userName}"" />
   <add key=""presenceUserPW"" value=""Presence1!"" />
   <add key=""connectionstring"" value=""{connectionString}"" />
+  <add key=""note"" />
 </appSettings>");
         }
 
@@ -47,6 +49,20 @@ namespace PresenceService.Tests
                 Thread.Sleep(50);
             }
             Assert.Equal("changed", XmlConfigurationManager.AppSettings["presenceUserName"]);
+
+            // While the file keeps changing, readers never see the settings half reloaded.
+            var many = "<appSettings>" + string.Concat(Enumerable.Range(0, 50).Select(i => $"<add key=\"k{i}\" value=\"v{i}\" />")) + "</appSettings>";
+            File.WriteAllText(SettingsFile, many);
+            deadline = DateTime.UtcNow.AddSeconds(10);
+            while (!XmlConfigurationManager.PrintSettings().Contains("k49 :") && DateTime.UtcNow < deadline)
+            {
+                Thread.Sleep(50);
+            }
+            var writer = Task.Run(() => { for (var i = 0; i < 100; i++) { File.WriteAllText(SettingsFile, many); Thread.Sleep(5); } });
+            while (!writer.IsCompleted)
+            {
+                Assert.Contains("k49 :", XmlConfigurationManager.PrintSettings());
+            }
         }
 
         [Fact]
@@ -58,6 +74,8 @@ namespace PresenceService.Tests
             Assert.Contains("presenceusername : presence", printed);
             Assert.DoesNotContain("Presence1!", printed);
             Assert.DoesNotContain("abc", printed);
+            XmlConfigurationManager.AppSettings["connectionstring"] = "password=abc;Server=db";
+            Assert.Contains("connectionstring : Password=*****", XmlConfigurationManager.PrintSettings());
         }
 
         [Fact]

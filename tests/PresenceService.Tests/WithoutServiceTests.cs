@@ -4,6 +4,8 @@ using System.IO;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Rtc.Collaboration;
 using Xunit;
 
 namespace PresenceService.Tests
@@ -53,6 +55,16 @@ namespace PresenceService.Tests
             {
                 return reader.ReadToEnd();
             }
+        }
+
+        [Fact]
+        public async Task GetEndpointSignsInAgainAfterShutdown()
+        {
+            await LyncConnection.StartPlatform();
+            await LyncConnection.Shutdown();
+            var endpoint = await LyncConnection.GetEndpoint("sip:alice@example.com", "localhost", "alice", "Alice1!", "EXAMPLE");
+            Assert.Equal(LocalEndpointState.Established, endpoint?.State);
+            await LyncConnection.Shutdown();
         }
 
         [Fact]
