@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using log4net;
 using Microsoft.Owin.Hosting;
 using Microsoft.Rtc.Collaboration;
-using PresenceService.Statup;
 
 #endregion
 

@@ -9,7 +9,7 @@ using Microsoft.Owin.Hosting;
 using Owin;
 using log4net;
 
-namespace PresenceService.Statup
+namespace PresenceService
 {
     /// <summary>
     /// OWIN entry point: attribute routes only, JSON for browsers, and unhandled exceptions turned
