@@ -69,8 +69,8 @@ namespace PresenceService
             {
                 // Only this listener error code is rewrapped with a hint about the port clash. Any
                 // other startup failure is rethrown unchanged.
-                if ((ex.InnerException is System.Net.HttpListenerException) &&
-                    (((System.Net.HttpListenerException) ex.InnerException).ErrorCode == 32))
+                if (ex.InnerException is System.Net.HttpListenerException listenerException &&
+                    listenerException.ErrorCode == WinErrors.ERROR_SHARING_VIOLATION)
                 {
                     throw new InvalidOperationException("There is another application currently bound as a webserver on the ports used by Chime.\r\n" +
                                                         "Common culprits are another instance of Chime, or the Skype desktop client (Consumer Skype, not Skype for Business)", ex);
