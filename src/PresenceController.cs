@@ -107,15 +107,14 @@ namespace PresenceService
 
             SaveToCache(presenceSubscription);
 
-            var presestionSubscriptions = presenceSubscription;
-            return presestionSubscriptions;
+            return presenceSubscription;
         }
 
-        private static void SaveToCache(PresenceSubscription presenceSubscription1)
+        private static void SaveToCache(PresenceSubscription presenceSubscription)
         {
             // Absolute expiry: the entry lives one minute from when it was stored, however often
             // it is read. The key is the SipUri returned by the server.
-            Cache.Set(presenceSubscription1.SipUri, presenceSubscription1, DateTimeOffset.UtcNow.AddMinutes(1));
+            Cache.Set(presenceSubscription.SipUri, presenceSubscription, DateTimeOffset.UtcNow.AddMinutes(1));
         }
 
         /// <summary>
@@ -169,12 +168,6 @@ namespace PresenceService
                     SaveToCache(presenceSubscription);
                     presenceSubscriptions.Add(presenceSubscription);
                 }
-            }
-
-            var sb = new System.Text.StringBuilder("Presences:\r\n");
-            foreach (var presenceSubscription in presenceSubscriptions)
-            {
-                sb.AppendLine($"\t{presenceSubscription.SipUri} = {presenceSubscription.Status}");
             }
 
             return presenceSubscriptions;
