@@ -135,7 +135,7 @@ namespace PresenceService
             // Wait for LyncConnection.CollabPlatform to start up.
             while ( !_isPlatformStarted )
             {
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
             }
 
             try
@@ -330,8 +330,7 @@ namespace PresenceService
             }
             try
             {
-                UserEndpoint junk;
-                UserEndpoints.TryRemove(userEndpoint.OwnerUri, out junk);
+                UserEndpoints.TryRemove(userEndpoint.OwnerUri, out _);
             }
             catch (Exception e)
             {
