@@ -229,9 +229,9 @@ namespace PresenceService
 
             lock (AppSettings)
             {
-                foreach (var key in AppSettings.Keys)
+                foreach (string key in AppSettings.Keys)
                 {
-                    sb.AppendFormat("\t{0} : {1}\n", key, ReplaceSensitiveSettingsWithStars((string) key, AppSettings[(string) key]));
+                    sb.AppendFormat("\t{0} : {1}\n", key, ReplaceSensitiveSettingsWithStars(key, AppSettings[key]));
                 }
             }
 
