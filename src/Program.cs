@@ -46,13 +46,13 @@ namespace PresenceService
                 ServiceBase.Run(ServicesToRun);
                 return;
             }
-            var ms = new PresenceService();
-            ms.Start();
+            var service = new PresenceService();
+            service.Start();
 
             Console.WriteLine("Press enter to terminate...");
             Console.ReadLine();
             Console.WriteLine("Terminating");
-            ms.End();
+            service.End();
             Console.WriteLine("Terminated, press enter to exit");
             Environment.Exit(0);
         }
