@@ -131,11 +131,7 @@ namespace PresenceService.Tests
         {
             var old = PresenceService.LyncEndpoint;
             LyncConnection.ShutdownEndpoint(old).Wait();
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while ((PresenceService.LyncEndpoint == old || PresenceService.LyncEndpoint?.State != LocalEndpointState.Established) && DateTime.UtcNow < deadline)
-            {
-                Thread.Sleep(20);
-            }
+            Wait.Until(() => PresenceService.LyncEndpoint != old && PresenceService.LyncEndpoint?.State == LocalEndpointState.Established, 10);
             Assert.NotSame(old, PresenceService.LyncEndpoint);
             Assert.Equal(LocalEndpointState.Established, PresenceService.LyncEndpoint.State);
 
@@ -143,17 +139,9 @@ namespace PresenceService.Tests
             old = PresenceService.LyncEndpoint;
             XmlConfigurationManager.AppSettings["LyncServerUrl"] = "lync.example.net";
             LyncConnection.ShutdownEndpoint(old).Wait();
-            deadline = DateTime.UtcNow.AddSeconds(10);
-            while ((PresenceService.LyncEndpoint == old || PresenceService.LyncEndpoint?.State != LocalEndpointState.Terminated) && DateTime.UtcNow < deadline)
-            {
-                Thread.Sleep(20);
-            }
+            Wait.Until(() => PresenceService.LyncEndpoint != old && PresenceService.LyncEndpoint?.State == LocalEndpointState.Terminated, 10);
             XmlConfigurationManager.AppSettings["LyncServerUrl"] = "localhost";
-            deadline = DateTime.UtcNow.AddSeconds(20);
-            while (PresenceService.LyncEndpoint?.State != LocalEndpointState.Established && DateTime.UtcNow < deadline)
-            {
-                Thread.Sleep(20);
-            }
+            Wait.Until(() => PresenceService.LyncEndpoint?.State == LocalEndpointState.Established, 20);
             Assert.Equal(LocalEndpointState.Established, PresenceService.LyncEndpoint.State);
         }
 

@@ -43,21 +43,13 @@ namespace PresenceService.Tests
         {
             Assert.Equal("presence", XmlConfigurationManager.AppSettings["presenceUserName"]);
             WriteSettings("changed", "");
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (XmlConfigurationManager.AppSettings["presenceUserName"] != "changed" && DateTime.UtcNow < deadline)
-            {
-                Thread.Sleep(50);
-            }
+            Wait.Until(() => XmlConfigurationManager.AppSettings["presenceUserName"] == "changed", 10);
             Assert.Equal("changed", XmlConfigurationManager.AppSettings["presenceUserName"]);
 
             // While the file keeps changing, readers never see the settings half reloaded.
             var many = "<appSettings>" + string.Concat(Enumerable.Range(0, 50).Select(i => $"<add key=\"k{i}\" value=\"v{i}\" />")) + "</appSettings>";
             File.WriteAllText(SettingsFile, many);
-            deadline = DateTime.UtcNow.AddSeconds(10);
-            while (!XmlConfigurationManager.PrintSettings().Contains("k49 :") && DateTime.UtcNow < deadline)
-            {
-                Thread.Sleep(50);
-            }
+            Wait.Until(() => XmlConfigurationManager.PrintSettings().Contains("k49 :"), 10);
             var writer = Task.Run(() => { for (var i = 0; i < 100; i++) { File.WriteAllText(SettingsFile, many); Thread.Sleep(5); } });
             while (!writer.IsCompleted)
             {

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Rtc.Collaboration;
 using Xunit;
@@ -26,11 +25,7 @@ namespace PresenceService.Tests
             var service = Process.Start(new ProcessStartInfo("mono-service", $"--no-daemon -l:{lockFile} PresenceService.exe") { WorkingDirectory = folder, UseShellExecute = false });
             try
             {
-                var deadline = DateTime.UtcNow.AddSeconds(30);
-                while (!(File.Exists(log) && ReadShared(log).Contains("Endpoint established")) && DateTime.UtcNow < deadline)
-                {
-                    Thread.Sleep(100);
-                }
+                Wait.Until(() => File.Exists(log) && ReadShared(log).Contains("Endpoint established"), 30);
                 var body = new HttpClient().GetStringAsync("http://localhost/WebPresence/service.svc/getpresence?sipUri=sip:alice@example.com").Result;
                 Assert.Contains("Alice Adams", body);
                 Process.Start("kill", $"-TERM {service.Id}").WaitForExit();
